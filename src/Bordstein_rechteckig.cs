@@ -88,12 +88,13 @@ namespace Subassembly
                 _GetLogicalNamesMethod = typeI.GetMethod("GetLogicalNames");
                 _GetInputParametersMethod = typeI.GetMethod("GetInputParameters");
                 _GetOutputParametersMethod = typeI.GetMethod("GetOutputParameters");
-                // If any step above throws, the fields that were not yet set stay null, and the
-                // forwarding methods will then fail when they call Invoke.
                 _subassemblyProxy = Activator.CreateInstance(typeI);
             }
-            catch (Exception )
+            catch (Exception ex)
             {
+                // If any step above throws, the error is passed on with its cause, as a failed
+                // compile is, instead of leaving the fields null for the forwarding methods.
+                throw new ApplicationException("Failed to load the proxy assembly!", ex);
             }
         }
 

@@ -110,7 +110,7 @@ namespace Subassembly
 
                 if (compilerResult.Errors.HasErrors)
                 {
-                    throw new ApplicationException("Failed to compile assembly from source!" + compilerResult.Errors.ToString());
+                    throw new ApplicationException("Failed to compile assembly from source!" + Environment.NewLine + string.Join(Environment.NewLine, compilerResult.Errors.Cast<System.CodeDom.Compiler.CompilerError>()));
                 }
             }
         }
